@@ -138,11 +138,10 @@ namespace StarShooter
         /// <param name="gameTime">Provides a snapshot of timing values.</param>
         protected override void Draw(GameTime gameTime)
         {
-            spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
-            GraphicsDevice.Clear(Color.Black);
             // LinearWrap lets the source rectangle at offset XTela run past the background's width
             // and wrap, so the scroll never runs out.
-            GraphicsDevice.SamplerStates[0] = SamplerState.LinearWrap;
+            spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearWrap);
+            GraphicsDevice.Clear(Color.Black);
 
             if (Atual == Estado.Menu)
             {
