@@ -57,7 +57,7 @@ namespace StarShooter.Tests
         List<Tiro> Tiros => jogo.Campo<List<Tiro>>("tiros");
         List<Inimigo> Inimigos => jogo.Campo<List<Inimigo>>("inimigos");
 
-        static MouseState Mouse(int x, int y, ButtonState esquerdo)
+        static MouseState EstadoDoMouse(int x, int y, ButtonState esquerdo)
         {
             return new MouseState(x, y, 0, esquerdo, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
         }
@@ -109,7 +109,7 @@ namespace StarShooter.Tests
         public void Mirar_ANaveViraParaOMouse()
         {
             jogo.Quadro(Keys.F5);
-            Microsoft.Xna.Framework.Input.Mouse.SetPosition(400, 100);
+            Mouse.SetPosition(400, 100);
             jogo.Quadro();
             Assert.Equal(-MathHelper.PiOver2, jogo.Campo<float>("relacao"), 3);
         }
@@ -118,12 +118,12 @@ namespace StarShooter.Tests
         public void Atirar_UmTiroPorCliqueNaDirecaoDaMiraAteSairDaTela()
         {
             jogo.Quadro(Keys.F5);
-            jogo.Chamar("AtribuirAngulo", Mouse(700, 640, ButtonState.Released));
-            jogo.Chamar("Atirar", Mouse(700, 640, ButtonState.Pressed));
-            jogo.Chamar("Atirar", Mouse(700, 640, ButtonState.Pressed));
+            jogo.Chamar("AtribuirAngulo", EstadoDoMouse(700, 640, ButtonState.Released));
+            jogo.Chamar("Atirar", EstadoDoMouse(700, 640, ButtonState.Pressed));
+            jogo.Chamar("Atirar", EstadoDoMouse(700, 640, ButtonState.Pressed));
             Assert.Single(Tiros);
-            jogo.Chamar("Atirar", Mouse(700, 640, ButtonState.Released));
-            jogo.Chamar("Atirar", Mouse(700, 640, ButtonState.Pressed));
+            jogo.Chamar("Atirar", EstadoDoMouse(700, 640, ButtonState.Released));
+            jogo.Chamar("Atirar", EstadoDoMouse(700, 640, ButtonState.Pressed));
             Assert.Equal(2, Tiros.Count);
 
             var tiro = Tiros[0];
