@@ -19,7 +19,7 @@ namespace StarShooter
         SpriteFont fonte;
         float relacao;
         int XTela;
-        bool atirou, BotaoP;
+        bool atirou, BotaoP, BotaoEnter;
         Vector2 posicao, diferenca, centro;
         MouseState mouse;
         Estado Atual;
@@ -79,11 +79,13 @@ namespace StarShooter
             }
             if (Keyboard.GetState().IsKeyDown(Keys.RightAlt))
             {
-                if (Keyboard.GetState().IsKeyDown(Keys.Enter))
+                if (Keyboard.GetState().IsKeyDown(Keys.Enter) && !BotaoEnter)
                 {
                     graphics.ToggleFullScreen();
                 }
             }
+            // BotaoEnter latches the two keys, so holding Alt + Enter toggles full screen once.
+            BotaoEnter = Keyboard.GetState().IsKeyDown(Keys.RightAlt) && Keyboard.GetState().IsKeyDown(Keys.Enter);
             this.Window.Title = "Star Shooter";
             if (Atual == Estado.Menu)
             {

@@ -222,6 +222,10 @@ namespace StarShooter.Tests
             Assert.False(graphics.IsFullScreen);
             jogo.Quadro(Keys.RightAlt, Keys.Enter);
             Assert.True(graphics.IsFullScreen);
+            // Held over a second frame, the keys toggle no more until released.
+            jogo.Quadro(Keys.RightAlt, Keys.Enter);
+            Assert.True(graphics.IsFullScreen);
+            jogo.Quadro();
             jogo.Quadro(Keys.RightAlt, Keys.Enter);
             Assert.False(graphics.IsFullScreen);
         }
