@@ -340,8 +340,8 @@ namespace StarShooter
         {
             textura = c.Load<Texture2D>(t);
             centro = new Vector2(textura.Width / 2, textura.Height / 2);
-            // The position is shifted by half the texture, yet Desenhar also uses centro as its
-            // origin, so the drawn sprite sits offset from the ship's point by that half-size.
+            // The position is the top-left corner, as ret and NovaEsfera take it; Desenhar turns
+            // the sprite about centro, so it draws at posicao + centro.
             posicao = p - centro;
             relacao = r;
             // A unit direction vector; Atualizar scales it to 20 pixels per frame.
@@ -359,7 +359,7 @@ namespace StarShooter
 
         public void Desenhar(SpriteBatch sp)
         {
-            sp.Draw(textura, posicao, null, Color.White, relacao, centro, 1.0f, SpriteEffects.None, 0);
+            sp.Draw(textura, posicao + centro, null, Color.White, relacao, centro, 1.0f, SpriteEffects.None, 0);
         }
     }
 
