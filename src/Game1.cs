@@ -252,12 +252,12 @@ namespace StarShooter
                     tiros.Remove(t);
                 }
             }
-            foreach (Inimigo t in inimigos.GetRange(0, inimigos.Count))
+            foreach (Inimigo i in inimigos.GetRange(0, inimigos.Count))
             {
-                t.Atualizar();
-                if (t.posicao.X > graphics.PreferredBackBufferWidth || t.posicao.X < 0 || t.posicao.Y > graphics.PreferredBackBufferHeight || t.posicao.Y < 0)
+                i.Atualizar();
+                if (i.posicao.X > graphics.PreferredBackBufferWidth || i.posicao.X < 0 || i.posicao.Y > graphics.PreferredBackBufferHeight || i.posicao.Y < 0)
                 {
-                    inimigos.Remove(t);
+                    inimigos.Remove(i);
                 }
             }
         }
