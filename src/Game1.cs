@@ -368,7 +368,7 @@ namespace StarShooter
 
         public Vector2 posicao;
         public Texture2D textura;
-        public Vector2 velocidade = new Vector2(1, 0);
+        public Vector2 velocidade = Vector2.UnitX;
         public Color[] cores;
         public Rectangle ret;
 
